@@ -8,8 +8,6 @@ using UnityEngine;
 
 namespace GarsaVik.Interfaccia
 {
-    internal enum Kind { Generic, Goal, Status }
-
     internal sealed class Card
     {
         public Kind Kind;
@@ -176,7 +174,7 @@ namespace GarsaVik.Interfaccia
             float progress = SkillProgress(id);
             Cards.Add(new Card
             {
-                Kind = scuola ? Kind.Goal : Kind.Generic,
+                Kind = scuola ? Kind.Milestone : Kind.Generic,
                 Key = "skill:" + id,
                 Title = scuola ? name + " · traguardo!" : name,
                 Sub = scuola ? "Hai raggiunto il livello " + level : "abilità migliorata",

@@ -7,20 +7,20 @@ namespace GarsaVik.Interfaccia;
 
 /// <summary>Tutto ciò che si disegna, in un punto solo.
 /// Ogni sezione obbedisce al proprio interruttore.</summary>
-internal static class Hud
+internal static class Ui
 {
 
   // ---------------- tavolozza: ferro, rame, legno scuro.
 
-  internal static readonly Color Txt = Rgb(216, 205, 180);
-  internal static readonly Color Dim = Rgb(176, 160, 128);
-  internal static readonly Color Gold = Rgb(184, 154, 88);
-  internal static readonly Color GoldHi = Rgb(216, 192, 138);
-  internal static readonly Color Iron = Rgb(21, 18, 14, 0.94f);
-  internal static readonly Color IronLine = Rgb(110, 96, 74);
-  internal static readonly Color Track = Rgb(13, 11, 8, 0.92f);
+  internal static readonly Color Txt = C(216, 205, 180);
+  internal static readonly Color Dim = C(176, 160, 128);
+  internal static readonly Color Gold = C(184, 154, 88);
+  internal static readonly Color GoldHi = C(216, 192, 138);
+  internal static readonly Color Iron = C(21, 18, 14, 0.94f);
+  internal static readonly Color IronLine = C(110, 96, 74);
+  internal static readonly Color Track = C(13, 11, 8, 0.92f);
 
-  internal static Color Rgb(int r, int g, int b, float a = 1f) =>
+  internal static Color C(int r, int g, int b, float a = 1f) =>
     new Color(r / 255f, g / 255f, b / 255f, a);
 
   internal static bool BarsReady;
@@ -29,18 +29,18 @@ internal static class Hud
   // Stile per tema: fondo, bordo, titolo, icona, barra e grado di pericolo.
   private static readonly Dictionary<string, Theme> Themes = new()
   {
-    ["base"] = new Theme(Rgb(26, 22, 17, 0.93f), Rgb(110, 96, 74), Rgb(184, 154, 88), Rgb(18, 15, 11), Txt, 0),
-    ["gold"] = new Theme(Rgb(40, 32, 18, 0.95f), Rgb(184, 154, 88), Rgb(200, 170, 100), Rgb(26, 21, 14), GoldHi, 0),
-    ["rest"] = new Theme(Rgb(26, 22, 17, 0.93f), Rgb(140, 122, 90), Rgb(184, 154, 88), Rgb(18, 15, 11), Txt, 0),
-    ["fire"] = new Theme(Rgb(48, 24, 14, 0.94f), Rgb(154, 90, 52), Rgb(190, 96, 48), Rgb(30, 14, 8), Txt, 6),
-    ["poison"] = new Theme(Rgb(26, 36, 20, 0.94f), Rgb(98, 128, 72), Rgb(118, 150, 82), Rgb(14, 22, 10), Txt, 5),
-    ["smoke"] = new Theme(Rgb(36, 35, 38, 0.94f), Rgb(128, 126, 132), Rgb(160, 158, 166), Rgb(22, 22, 24), Txt, 5),
-    ["cold"] = new Theme(Rgb(22, 30, 40, 0.94f), Rgb(106, 138, 163), Rgb(120, 156, 186), Rgb(12, 18, 26), Txt, 3),
-    ["wet"] = new Theme(Rgb(22, 30, 42, 0.94f), Rgb(77, 102, 128), Rgb(98, 130, 166), Rgb(12, 18, 28), Txt, 1),
-    ["tar"] = new Theme(Rgb(30, 26, 20, 0.95f), Rgb(120, 104, 82), Rgb(150, 130, 100), Rgb(18, 15, 11), Txt, 2),
-    ["shock"] = new Theme(Rgb(34, 28, 48, 0.94f), Rgb(128, 112, 160), Rgb(150, 132, 190), Rgb(20, 16, 30), Txt, 4),
-    ["spirit"] = new Theme(Rgb(24, 36, 38, 0.94f), Rgb(108, 150, 150), Rgb(130, 176, 176), Rgb(14, 22, 24), Txt, 4),
-    ["discover"] = new Theme(Rgb(22, 30, 36, 0.94f), Rgb(96, 140, 160), Rgb(120, 170, 190), Rgb(12, 18, 22), Rgb(170, 205, 220), 0),
+    ["base"] = new Theme(C(26, 22, 17, 0.93f), C(110, 96, 74), C(184, 154, 88), C(18, 15, 11), Txt, 0),
+    ["gold"] = new Theme(C(40, 32, 18, 0.95f), C(184, 154, 88), C(200, 170, 100), C(26, 21, 14), GoldHi, 0),
+    ["rest"] = new Theme(C(26, 22, 17, 0.93f), C(140, 122, 90), C(184, 154, 88), C(18, 15, 11), Txt, 0),
+    ["fire"] = new Theme(C(48, 24, 14, 0.94f), C(154, 90, 52), C(190, 96, 48), C(30, 14, 8), Txt, 6),
+    ["poison"] = new Theme(C(26, 36, 20, 0.94f), C(98, 128, 72), C(118, 150, 82), C(14, 22, 10), Txt, 5),
+    ["smoke"] = new Theme(C(36, 35, 38, 0.94f), C(128, 126, 132), C(160, 158, 166), C(22, 22, 24), Txt, 5),
+    ["cold"] = new Theme(C(22, 30, 40, 0.94f), C(106, 138, 163), C(120, 156, 186), C(12, 18, 26), Txt, 3),
+    ["wet"] = new Theme(C(22, 30, 42, 0.94f), C(77, 102, 128), C(98, 130, 166), C(12, 18, 28), Txt, 1),
+    ["tar"] = new Theme(C(30, 26, 20, 0.95f), C(120, 104, 82), C(150, 130, 100), C(18, 15, 11), Txt, 2),
+    ["shock"] = new Theme(C(34, 28, 48, 0.94f), C(128, 112, 160), C(150, 132, 190), C(20, 16, 30), Txt, 4),
+    ["spirit"] = new Theme(C(24, 36, 38, 0.94f), C(108, 150, 150), C(130, 176, 176), C(14, 22, 24), Txt, 4),
+    ["discover"] = new Theme(C(22, 30, 36, 0.94f), C(96, 140, 160), C(120, 170, 190), C(12, 18, 22), C(170, 205, 220), 0),
   };
   internal static float _scale = 1f;
 
@@ -53,17 +53,17 @@ internal static class Hud
 
   // ---------------- tempo visivo
 
-  internal static float _now, deltaTime, _last;
+  internal static float _now, _dt, _last;
   internal const float FadeOut = 0.45f;
 
   internal static void Draw()
   {
     // IMGUI sends several events per frame, such as Layout and input. Drawing and advancing time
-    // only on Repaint keeps _now and deltaTime counted once per frame.
+    // only on Repaint keeps _now and _dt counted once per frame.
     if (UnityEngine.Event.current == null || UnityEngine.Event.current.type != EventType.Repaint) return;
     _now = Time.time;
     // Clamped to 0.2 s so a hitch or pause does not make the ghost jump in a single frame.
-    deltaTime = Mathf.Clamp(_now - _last, 0f, 0.2f);
+    _dt = Mathf.Clamp(_now - _last, 0f, 0.2f);
     _last = _now;
 
     // The hidden check comes before the map, so a hidden HUD also hides the big map.
@@ -327,11 +327,11 @@ internal static class Hud
       GUI.color = new Color(1, 1, 1, a);
     }
 
-    GUI.DrawTexture(Grow(r, 4f), Tex.Circle(Rgb(26, 21, 15), IronLine));
+    GUI.DrawTexture(Grow(r, 4f), Tex.Circle(C(26, 21, 15), IronLine));
     // A negative Progress draws a full ring.
-    GUI.DrawTexture(r, Tex.Ring(c.Progress >= 0f ? c.Progress : 1f, imp ? GoldHi : Gold, Rgb(51, 44, 34), 6f));
+    GUI.DrawTexture(r, Tex.Ring(c.Progress >= 0f ? c.Progress : 1f, imp ? GoldHi : Gold, C(51, 44, 34), 6f));
     var inner = Shrink(r, 7f);
-    GUI.DrawTexture(inner, Tex.Circle(Rgb(30, 25, 18), IronLine));
+    GUI.DrawTexture(inner, Tex.Circle(C(30, 25, 18), IronLine));
 
     if (c.Icon != null)
     {
@@ -340,7 +340,7 @@ internal static class Hud
     var tag = c.Right ?? "";
     var chip = new Rect(r.center.x - Mathf.Max(26f, Measure(tag, 13f) + 14f) / 2f, r.yMax - 9f,
                         Mathf.Max(26f, Measure(tag, 13f) + 14f), 19f);
-    Box(chip, Tex.Rounded(4, Rgb(26, 21, 15, 0.98f), Gold, 1.5f));
+    Box(chip, Tex.Rounded(4, C(26, 21, 15, 0.98f), Gold, 1.5f));
     Text(chip, tag, 13f, GoldHi, TextAnchor.MiddleCenter, true);
 
     float y2 = chip.yMax + 3f;
@@ -462,14 +462,14 @@ internal static class Hud
       var b = list[i];
       var ic = new Rect(x0 + 13f, y0, 38f, 38f);
 
-      GUI.DrawTexture(Grow(ic, 2f), Tex.Circle(Rgb(26, 21, 15), IronLine));
+      GUI.DrawTexture(Grow(ic, 2f), Tex.Circle(C(26, 21, 15), IronLine));
       // l'anello: quanto resta dell'effetto
       GUI.DrawTexture(ic, Tex.Ring(b.Total > 0f ? Mathf.Clamp01(b.Left / b.Total) : 1f,
-        Gold, Rgb(51, 44, 34), 5f));
+        Gold, C(51, 44, 34), 5f));
 
       // dentro, sopra l'anello: la medaglietta scura e l'icona sopra
       var core = Shrink(ic, 4f);
-      GUI.DrawTexture(core, Tex.Circle(Rgb(18, 15, 11), Color.clear));
+      GUI.DrawTexture(core, Tex.Circle(C(18, 15, 11), Color.clear));
       if (b.Icon != null) Sprite(Shrink(core, 4f), b.Icon);
 
       // il riposo mostra anche il grado di comfort
@@ -482,7 +482,7 @@ internal static class Hud
         if (cl != null)
         {
           var badge = new Rect(ic.xMax - 12f, ic.yMax - 12f, 18f, 18f);
-          GUI.DrawTexture(badge, Tex.Circle(Rgb(26, 21, 15), Gold));
+          GUI.DrawTexture(badge, Tex.Circle(C(26, 21, 15), Gold));
           Text(badge, Convert.ToInt32(cl).ToString(), 10.5f, GoldHi, TextAnchor.MiddleCenter, true);
         }
       }
@@ -539,7 +539,7 @@ internal static class Hud
     GUI.color = Color.white;
     Text(new Rect(0, y, W, 22f), Spaced(name.ToUpperInvariant(), 1), 15f, GoldHi, TextAnchor.UpperCenter, true);
     var r = new Rect(x0, y + 24f, bw, 16f);
-    BladeBar(r, hp, Ghost(b, hp), Rgb(158, 59, 49), Rgb(94, 26, 18), Mathf.CeilToInt(hp * 100f) + "%");
+    BladeBar(r, hp, Ghost(b, hp), C(158, 59, 49), C(94, 26, 18), Mathf.CeilToInt(hp * 100f) + "%");
     return r.yMax;
   }
 
@@ -559,7 +559,7 @@ internal static class Hud
     }
     if (!_ghostHold.TryGetValue(key, out float sat)) sat = _now;
     if (_now - sat > 0.5f)
-      shown = Mathf.MoveTowards(shown, value, deltaTime * 0.6f);
+      shown = Mathf.MoveTowards(shown, value, _dt * 0.6f);
     _ghost[key] = shown;
     return shown;
   }
@@ -601,13 +601,13 @@ internal static class Hud
     bool nums = Plugin.CfgNumeri.Value;
     // The health label is always shown. The other bars are labelled only when CfgNumeri is on.
     var hB = new BarSpec(hp / hpMax, Ghost(KHealth, hp / hpMax),
-      Rgb(158, 59, 49), Rgb(94, 26, 18), Mathf.CeilToInt(hp) + " / " + Mathf.CeilToInt(hpMax));
+      C(158, 59, 49), C(94, 26, 18), Mathf.CeilToInt(hp) + " / " + Mathf.CeilToInt(hpMax));
     var eB = eitMax > 0 ? new BarSpec(eit / eitMax, Ghost(KEitr, eit / eitMax),
-      Rgb(122, 90, 160), Rgb(62, 39, 102), nums ? Mathf.CeilToInt(eit) + " / " + Mathf.CeilToInt(eitMax) : null) : null;
+      C(122, 90, 160), C(62, 39, 102), nums ? Mathf.CeilToInt(eit) + " / " + Mathf.CeilToInt(eitMax) : null) : null;
     var aB = adMax > 0 ? new BarSpec(ad / adMax, -1f,
-      Rgb(176, 110, 64), Rgb(110, 60, 30), nums ? Mathf.CeilToInt(ad) + " / " + Mathf.CeilToInt(adMax) : null) : null;
+      C(176, 110, 64), C(110, 60, 30), nums ? Mathf.CeilToInt(ad) + " / " + Mathf.CeilToInt(adMax) : null) : null;
     var sB = new BarSpec(st / stMax, Ghost(KStamina, st / stMax),
-      Rgb(184, 154, 88), Rgb(118, 96, 44), nums ? Mathf.CeilToInt(st) + " / " + Mathf.CeilToInt(stMax) : null);
+      C(184, 154, 88), C(118, 96, 44), nums ? Mathf.CeilToInt(st) + " / " + Mathf.CeilToInt(stMax) : null);
     BarSpec wB = null;
     if (loadMax > 0)
     {
@@ -615,7 +615,7 @@ internal static class Hud
       // colours.
       bool over = load > loadMax;
       wB = new BarSpec(Mathf.Clamp01(load / loadMax), -1f,
-        over ? Rgb(158, 59, 49) : Rgb(124, 128, 100), over ? Rgb(94, 26, 18) : Rgb(74, 77, 56),
+        over ? C(158, 59, 49) : C(124, 128, 100), over ? C(94, 26, 18) : C(74, 77, 56),
         "Peso " + Mathf.CeilToInt(load) + " / " + Mathf.CeilToInt(loadMax));
     }
 
@@ -701,20 +701,20 @@ internal static class Hud
     for (int i = 0; i < n; i++)
     {
       var r = new Rect(ix, y, d, d);
-      GUI.DrawTexture(Grow(r, 2f), Tex.Circle(Rgb(26, 21, 15), Rgb(90, 77, 58)));
+      GUI.DrawTexture(Grow(r, 2f), Tex.Circle(C(26, 21, 15), C(90, 77, 58)));
       if (i < foods.Count)
       {
         var f = foods[i];
         bool low = f.Fraction < 0.15f;
-        GUI.DrawTexture(r, Tex.Ring(f.Fraction, low ? Rgb(170, 70, 50) : Rgb(176, 112, 70), Rgb(43, 36, 26), 5f));
-        GUI.DrawTexture(Shrink(r, 5f * k), Tex.Circle(Rgb(18, 15, 10), Color.clear));
+        GUI.DrawTexture(r, Tex.Ring(f.Fraction, low ? C(170, 70, 50) : C(176, 112, 70), C(43, 36, 26), 5f));
+        GUI.DrawTexture(Shrink(r, 5f * k), Tex.Circle(C(18, 15, 10), Color.clear));
         GUI.color = new Color(1, 1, 1, low ? 0.6f + 0.4f * Mathf.Sin(_now * 5f) : 1f);
         if (f.Icon != null) Sprite(Shrink(r, 10f * k), f.Icon);
         GUI.color = Color.white;
         Text(new Rect(r.x - 10f, r.yMax + 2f, r.width + 20f, 14f), Minutes(f.Left), 10.5f,
-          low ? Rgb(220, 120, 100) : Dim, TextAnchor.UpperCenter, false);
+          low ? C(220, 120, 100) : Dim, TextAnchor.UpperCenter, false);
       }
-      else GUI.DrawTexture(Shrink(r, 3f), Tex.Circle(Rgb(18, 15, 10), Color.clear));
+      else GUI.DrawTexture(Shrink(r, 3f), Tex.Circle(C(18, 15, 10), Color.clear));
       ix += step;
     }
 
@@ -732,14 +732,14 @@ internal static class Hud
       // the diamond centre multiplied by _scale. Without that, the diamond would swing around the
       // wrong point whenever _scale ≠ 1.
       GUIUtility.RotateAroundPivot(45f, new Vector2(sr.center.x * _scale, sr.center.y * _scale));
-      Box(sr, Tex.Rounded(3, Rgb(18, 15, 10, 0.98f), ready ? Gold : IronLine, 2f));
+      Box(sr, Tex.Rounded(3, C(18, 15, 10, 0.98f), ready ? Gold : IronLine, 2f));
       if (!ready && maxCd > 0f)
       {
         var cdr = Shrink(sr, 2f);
         // The shade's height is the share of cooldown still left. With no known maximum, no shade
         // is drawn.
         cdr.height *= Mathf.Clamp01(cd / maxCd);
-        GUI.DrawTexture(cdr, Tex.Solid(Rgb(0, 0, 0, 0.55f)));
+        GUI.DrawTexture(cdr, Tex.Solid(C(0, 0, 0, 0.55f)));
       }
       // The matrix is restored before the icon and the label, so only the frame and the cooldown
       // shade are turned 45°.
@@ -751,16 +751,16 @@ internal static class Hud
   }
 
   // Una barra nella forma della fascia: capo angolato, oro battuto che diventa ferro
-  internal static void BladeBar(Rect r, float value, float ghost, Color top, Color bottom, string label)
+  internal static void BladeBar(Rect r, float value, float ghost, Color top, Color bottom, string label = null)
   {
     Box(r, Tex.Blade(Mathf.RoundToInt(r.height), Track, IronLine, 2f));
     var inner = new Rect(r.x + 2f, r.y + 2f, r.width - 4f, r.height - 4f);
     int ch = Mathf.RoundToInt(inner.height);
     // fantasma: gocce di danno schiarite che precedono il metallo
     if (ghost > value + 0.002f)
-      FillBlade(inner, ghost, Tex.Blade(ch, Rgb(255, 255, 255, 0.28f), Color.clear, 0f));
+      FillBlade(inner, ghost, Tex.Blade(ch, C(255, 255, 255, 0.28f), Color.clear, 0f));
     FillBlade(inner, value, Tex.Blade(ch, Color.Lerp(top, bottom, 0.35f), top, 1f));
-    var seg = Tex.Solid(Rgb(0, 0, 0, 0.35f));
+    var seg = Tex.Solid(C(0, 0, 0, 0.35f));
     // Nine ticks, one at each tenth.
     for (int i = 1; i < 10; i++)
       GUI.DrawTexture(new Rect(inner.x + inner.width * i / 10f, inner.y + 1f, 1f, inner.height - 2f), seg);
@@ -964,7 +964,7 @@ internal static class Hud
     GUI.color = save;
   }
 
-  internal static void Text(Rect r, string s, float size, Color c, TextAnchor anchor, bool bold)
+  internal static void Text(Rect r, string s, float size, Color c, TextAnchor anchor, bool bold = false)
   {
     if (string.IsNullOrEmpty(s)) return;
     var st = Style(size, bold, anchor);

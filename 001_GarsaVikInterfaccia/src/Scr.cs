@@ -45,7 +45,7 @@ namespace GarsaVik.Interfaccia
         }
 
         // Le barre del gioco vengono ridotte a zero, non spente
-        internal static void Hide(Transform t, bool hide)
+        internal static void Hide(Transform t, bool hide = true)
         {
             if (t == null) return;
             Vector3 orig;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace GarsaVik.Interfaccia
 {
-    internal enum Kind { Skill, Milestone, Generic, Status }
+    internal enum Kind { Skill, Milestone, Generic, Status, Event }
 
     // Procedurally-drawn textures so the look ships as one self-contained DLL
     // with no art assets. Rounded rectangles are

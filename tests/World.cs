@@ -1,0 +1,67 @@
+// The host's part for the tests: one world, both plug-ins loaded once, as the loader does.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class World
+{
+    public static readonly string Data = Path.Combine(Path.GetTempPath(), "garsavik-tests-" + Environment.ProcessId);
+    public static string FotoFile => Path.Combine(Data, "evdavio-foto.txt");
+    public static Player Me;
+    public static BaseUnityPlugin Interfaccia, Foto;
+    // The log lines written while the plug-ins started.
+    public static List<string> StartLog;
+    public static string[] FotoBefore;
+
+    static World()
+    {
+        Application.persistentDataPath = Data;
+        FotoBefore = new[]
+        {
+            DateTime.UtcNow.AddDays(-1).ToString("o") + "\tVecchio\t1.0\t2.0\t3.0",
+            DateTime.UtcNow.AddDays(-20).ToString("o") + "\tVecchio\t1.0\t2.0\t3.0",
+            "riga rotta",
+        };
+        File.WriteAllLines(FotoFile, FotoBefore);
+        Localization.instance.m_language = "Italiano";
+
+        var game = new GameObject("_GameMain");
+        game.AddComponent<Hud>();
+        game.AddComponent<MessageHud>();
+        game.AddComponent<DamageText>();
+        game.AddComponent<ZNet>().m_worldName = "Collina";
+        Me = new GameObject("Player").AddComponent<Player>();
+        Me.m_playerName = "Garsa";
+        Player.m_localPlayer = Me;
+
+        Interfaccia = Chainloader.Load(Assembly.Load("GarsaVikInterfaccia")).Single();
+        Foto = Chainloader.Load(Assembly.Load("GarsaVikFoto")).Single();
+        StartLog = ManualLogSource.Lines.ToList();
+        Frame.Run();
+    }
+
+    public static void Start() { }
+
+    // Sets one of Interfaccia's settings for the test's length.
+    public static Setting Set(string section, string key, object value) => new Setting(Interfaccia.Config[section, key], value);
+
+    public sealed class Setting : IDisposable
+    {
+        private readonly BepInEx.Configuration.ConfigEntryBase _e;
+        private readonly object _old;
+        public Setting(BepInEx.Configuration.ConfigEntryBase e, object v) { _e = e; _old = e.BoxedValue; e.BoxedValue = v; }
+        public void Dispose() => _e.BoxedValue = _old;
+    }
+
+    public static IEnumerable<string> Texts => Frame.Texts.Select(d => d.Text);
+    public static Drawn Text(string s) => Frame.Texts.FirstOrDefault(d => d.Text == s);
+}
