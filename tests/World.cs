@@ -16,6 +16,7 @@ static class World
 {
     public static readonly string Data = Path.Combine(Path.GetTempPath(), "garsavik-tests-" + Environment.ProcessId);
     public static string FotoFile => Path.Combine(Data, "evdavio-foto.txt");
+    public static string Registro => Path.Combine(Data, "evdavio-interfaccia-registro.txt");
     public static Player Me;
     public static BaseUnityPlugin Interfaccia, Foto;
     // The log lines written while the plug-ins started.
@@ -32,7 +33,11 @@ static class World
             "riga rotta",
         };
         File.WriteAllLines(FotoFile, FotoBefore);
+        File.WriteAllText(Registro, new string('x', 600 * 1024));
         Localization.instance.m_language = "Italiano";
+        foreach (var (k, v) in new[] { ("msg_added", "Aggiunto"), ("item_wood", "Legno"), ("item_stone", "Pietra"),
+            ("msg_boat", "La barca è pronta"), ("skill_swords", "Spade"), ("se_rested", "Riposato"), ("biome_meadows", "Prati") })
+            Localization.instance.m_translations[k] = v;
 
         var game = new GameObject("_GameMain");
         game.AddComponent<Hud>();
@@ -50,6 +55,20 @@ static class World
     }
 
     public static void Start() { }
+
+    // Lets what earlier tests left on the screen run out.
+    public static void Quiet()
+    {
+        Frame.RunFor(12f, 0.25f);
+        // Every job runs whole: nothing missing in the game, no part failing.
+        Assert.DoesNotContain(ManualLogSource.Lines, l => l.Contains("nel gioco manca") || l.Contains("problema con"));
+        MessageHud.instance.Shown.Clear();
+        DamageText.instance.Shown.Clear();
+    }
+
+    public static Sprite Icon() => Sprite.Create(new Texture2D(32, 32), new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
+    public static void Message(string text, int amount = 0, Sprite icon = null) =>
+        MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, text, amount, icon);
 
     // Sets one of Interfaccia's settings for the test's length.
     public static Setting Set(string section, string key, object value) => new Setting(Interfaccia.Config[section, key], value);
