@@ -133,6 +133,7 @@ public class BarTests
             Frame.RunFor(0.3f);
             Me.m_stamina = 0f;
             Assert.InRange(Flashes(26), 12, 18);       // it blinks, on 60% of the time, for 1.3 s
+            Frame.Run(0.1f);
             Assert.Equal(0, Flashes(20));
         }
         finally { Me.m_stamina = 100f; }

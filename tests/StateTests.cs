@@ -101,7 +101,7 @@ public class StateTests
             Assert.Equal(Vector3.zero, hudList.localScale);
 
             // A shown minimap pushes them to its left.
-            var map = new GameObject("Minimap").AddComponent<Minimap>();
+            var map = World.Map;
             var canvas = new GameObject("Canvas").AddComponent<Canvas>();
             map.m_smallRoot = new GameObject("small", typeof(RectTransform));
             map.m_smallRoot.transform.SetParent(canvas.transform, false);
@@ -112,7 +112,7 @@ public class StateTests
                 Frame.RunFor(1.2f);
                 Assert.True(World.Text("Riposato").Rect.xMax < 1500f, World.Text("Riposato").ToString());
             }
-            finally { Object.Destroy(map.gameObject); Object.Destroy(canvas.gameObject); }
+            finally { map.m_smallRoot = null; Object.Destroy(canvas.gameObject); }
 
             using (World.Set("Stati", "Altri effetti a destra", false))
             {

@@ -18,6 +18,8 @@ static class World
     public static string FotoFile => Path.Combine(Data, "evdavio-foto.txt");
     public static string Registro => Path.Combine(Data, "evdavio-interfaccia-registro.txt");
     public static Player Me;
+    public static Camera Cam;
+    public static Minimap Map;
     public static BaseUnityPlugin Interfaccia, Foto;
     // The log lines written while the plug-ins started.
     public static List<string> StartLog;
@@ -47,6 +49,8 @@ static class World
         Me = new GameObject("Player").AddComponent<Player>();
         Me.m_playerName = "Garsa";
         Player.m_localPlayer = Me;
+        Cam = new GameObject("Main Camera").AddComponent<Camera>();
+        Map = game.AddComponent<Minimap>();
 
         Interfaccia = Chainloader.Load(Assembly.Load("GarsaVikInterfaccia")).Single();
         Foto = Chainloader.Load(Assembly.Load("GarsaVikFoto")).Single();
@@ -59,6 +63,9 @@ static class World
     // Lets what earlier tests left on the screen run out.
     public static void Quiet()
     {
+        Me.transform.position = Vector3.zero;
+        Cam.transform.position = new Vector3(0f, 2f, 0f);
+        Cam.transform.forward = Vector3.forward;
         Frame.RunFor(12f, 0.25f);
         // Every job runs whole: nothing missing in the game, no part failing.
         Assert.DoesNotContain(ManualLogSource.Lines, l => l.Contains("nel gioco manca") || l.Contains("problema con"));
