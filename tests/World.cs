@@ -36,9 +36,11 @@ static class World
         };
         File.WriteAllLines(FotoFile, FotoBefore);
         File.WriteAllText(Registro, new string('x', 600 * 1024));
+        File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "evdavio-amici.txt"), new[] { "Bjorn\tportale\t#FF8800", "Notte\tportale\t#101010" });
         Localization.instance.m_language = "Italiano";
         foreach (var (k, v) in new[] { ("msg_added", "Aggiunto"), ("item_wood", "Legno"), ("item_stone", "Pietra"),
-            ("msg_boat", "La barca è pronta"), ("skill_swords", "Spade"), ("se_rested", "Riposato"), ("biome_meadows", "Prati") })
+            ("msg_boat", "La barca è pronta"), ("skill_swords", "Spade"), ("se_rested", "Riposato"), ("biome_meadows", "Prati"),
+            ("biome_swamp", "Palude"), ("enemy_greyling", "Grigiastro") })
             Localization.instance.m_translations[k] = v;
 
         var game = new GameObject("_GameMain");
@@ -71,6 +73,26 @@ static class World
         Assert.DoesNotContain(ManualLogSource.Lines, l => l.Contains("nel gioco manca") || l.Contains("problema con"));
         MessageHud.instance.Shown.Clear();
         DamageText.instance.Shown.Clear();
+    }
+
+    // A character with its head hud at a screen point, on an overlay canvas.
+    public static T Head<T>(string name, Vector3 world, Vector2 screen) where T : Character
+    {
+        var c = new GameObject(name).AddComponent<T>();
+        c.transform.position = world;
+        var canvas = new GameObject("EnemyHudCanvas").AddComponent<Canvas>();
+        var gui = new GameObject("hud", typeof(RectTransform));
+        gui.transform.SetParent(canvas.transform, false);
+        gui.transform.position = screen;
+        (EnemyHud.instance ?? new GameObject("EnemyHud").AddComponent<EnemyHud>()).m_huds[c] = new EnemyHud.HudData { m_character = c, m_gui = gui };
+        return c;
+    }
+
+    public static void Gone(Character c)
+    {
+        EnemyHud.instance.m_huds.Remove(c);
+        if (c is Player p) Player.s_players.Remove(p);
+        UnityEngine.Object.Destroy(c.gameObject);
     }
 
     public static Sprite Icon() => Sprite.Create(new Texture2D(32, 32), new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
