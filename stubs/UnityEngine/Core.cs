@@ -10,7 +10,7 @@ namespace UnityEngine
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum CursorLockMode { None, Locked, Confined }
-    public enum KeyCode { None = 0, E = 101, F12 = 293 }
+    public enum KeyCode { None = 0, F12 = 293 }
 
     public class Object
     {
