@@ -10,7 +10,11 @@ public class AimTests
     // The centre pixel of the texture last drawn with this size around the screen's centre.
     static Color Centre(float size)
     {
-        var d = Frame.Drawn.Last(x => x.Texture is Texture2D && System.Math.Abs(x.Rect.width - size) < 0.01f && System.Math.Abs(x.Rect.center.x - 960f) < 0.5f);
+        return Centre(Frame.Drawn.Last(x => x.Texture is Texture2D && System.Math.Abs(x.Rect.width - size) < 0.01f && System.Math.Abs(x.Rect.center.x - 960f) < 0.5f));
+    }
+
+    static Color Centre(Drawn d)
+    {
         var t = (Texture2D)d.Texture;
         return t.GetPixels()[t.height / 2 * t.width + t.width / 2];
     }
@@ -196,12 +200,7 @@ public class AimTests
             Assert.Equal(new Color(1f, 174 / 255f, 52 / 255f), World.Text("3").Color);
             Assert.Equal(Vector3.zero, bar.transform.localScale);
 
-            Color Gem(int slot)
-            {
-                var d = Frame.Drawn.Single(x => x.Texture is Texture2D && x.Rect.width == 13f && x.Rect.x == 22 + slot * 55 - 6);
-                var t = (Texture2D)d.Texture;
-                return t.GetPixels()[16 * 32 + 16];
-            }
+            Color Gem(int slot) => Centre(Frame.Drawn.Single(x => x.Texture is Texture2D && x.Rect.width == 13f && x.Rect.x == 22 + slot * 55 - 6));
             Assert.Equal(new Color(0f, 1f, 0f), Gem(1));
             Assert.Equal(new Color(208 / 255f, 120 / 255f, 1f), Gem(2));
             // The low durability bar pulses in red, under the sword.
