@@ -155,6 +155,10 @@ public class InventoryTests
             Assert.DoesNotContain("N", World.Texts);                                 // nothing else of the HUD
             Assert.DoesNotContain("100 / 100", World.Texts);
             Assert.Equal(5, Frame.Drawn.Count(d => d.Texture != null && d.Rect.width == 46f && d.Rect.height == 46f));   // a ring on each tool
+            map.m_selectedType = Minimap.PinType.Icon4;                          // the fifth tool, whose number is 6
+            Frame.Run();
+            Assert.Equal(new[] { false, false, false, false, true }, Frame.Drawn.Where(d => d.Texture != null && d.Rect.width == 46f && d.Rect.height == 46f)
+                .Select(d => ((Texture2D)d.Texture).GetPixels()[32 * 64 + 61] == new Color(216 / 255f, 192 / 255f, 138 / 255f)).ToArray());   // gold ring on it alone
             Assert.Equal(Vector3.zero, pin.m_uiElement.localScale);
             Assert.Equal(Vector3.zero, map.m_biomeNameLarge.transform.localScale);
 

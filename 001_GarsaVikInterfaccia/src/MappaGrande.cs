@@ -254,9 +254,9 @@ namespace GarsaVik.Interfaccia
         private static void Tools(object mm)
         {
             object st = Game.Get(mm, "m_selectedType");
-            int sel = -1;
-            // If the value can't be converted, sel stays -1 and no tile gets the highlight colour.
-            if (st != null) { try { sel = Convert.ToInt32(st); } catch { } }
+            // The five tools are the pin types Icon0..Icon4, whose numbers skip Death and Bed, so the
+            // chosen type is matched by name; with none chosen no tile gets the highlight colour.
+            string sel = st != null ? st.ToString() : null;
             for (int i = 0; i < 5; i++)
             {
                 Component ic = Game.Get(mm, "m_selectedIcon" + i) as Component;
@@ -268,7 +268,7 @@ namespace GarsaVik.Interfaccia
                 float s = Mathf.Max(fr.width, fr.height) + 6;
                 Rect tile = new Rect(fr.center.x - s / 2, fr.center.y - s / 2, s, s);
                 GUI.DrawTexture(Ui.Grow(tile, 2), Tex.Ring(1f, Ui.C(10, 8, 6), Color.clear, 6));
-                GUI.DrawTexture(tile, Tex.Ring(1f, i == sel ? Ui.C(216, 192, 138) : Ui.C(110, 96, 74), Color.clear, 4));
+                GUI.DrawTexture(tile, Tex.Ring(1f, "Icon" + i == sel ? Ui.C(216, 192, 138) : Ui.C(110, 96, 74), Color.clear, 4));
             }
         }
 
