@@ -35,7 +35,8 @@ public class AimTests
         {
             Frame.Run();
             Assert.Equal(new Color(226 / 255f, 215 / 255f, 189 / 255f), Centre(3.4f));
-            Assert.Contains(Frame.Drawn, d => d.Texture != null && d.Rect.width == 18f && d.Rect.center.x == 960f && d.Rect.center.y == 540f);
+            var tri = ((Texture2D)Frame.Drawn.Last(d => d.Texture != null && d.Rect.width == 18f && d.Rect.center.x == 960f && d.Rect.center.y == 540f).Texture).GetPixels();
+            Assert.True(tri[54 * 64 + 32].a > 0f && tri[9 * 64 + 32].a == 0f);   // rows run bottom-up: the apex is at the top
             Assert.False(Hud.instance.m_crosshair.enabled);
             Assert.False(Hud.instance.m_crosshairBow.enabled);
 

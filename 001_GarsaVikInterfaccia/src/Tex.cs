@@ -246,9 +246,9 @@ namespace GarsaVik.Interfaccia
             for (int y = 0; y < s; y++)
                 for (int x = 0; x < s; x++)
                 {
-                    // The y value is flipped so that the vertex at angle 0, (0, 23), lands at the
+                    // Texture rows run bottom-up, so the vertex at angle 0, (0, 23), lands at the
                     // top of the image.
-                    Vector2 p = new Vector2(x + 0.5f - 32f, (s - 1 - y) + 0.5f - 32f);
+                    Vector2 p = new Vector2(x + 0.5f - 32f, y + 0.5f - 32f);
                     float d = float.MaxValue;
                     for (int i = 0; i < 3; i++) d = Mathf.Min(d, SegDist(p, pts[i], pts[(i + 1) % 3]));
                     // Everything within about 4 px of an edge gets a dark halo, and within about
