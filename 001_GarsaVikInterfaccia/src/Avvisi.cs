@@ -167,21 +167,21 @@ namespace GarsaVik.Interfaccia
             // An unresolved localization comes back as the key itself ("$…") or in brackets, so
             // either form counts as missing.
             if (string.IsNullOrEmpty(name) || name.StartsWith("$") || name.StartsWith("["))
-                name = ModSkills.TryGetValue(id, out string moddata) ? moddata : "Abilità";
+                name = ModSkills.TryGetValue(id, out string modName) ? modName : "Abilità";
             // Ogni venticinque livelli è un traguardo: un riquadro dorato non lo si perde.
-            bool scuola = level > 0 && level % 25 == 0;
+            bool traguardo = level > 0 && level % 25 == 0;
 
             float progress = SkillProgress(id);
             Cards.Add(new Card
             {
-                Kind = scuola ? Kind.Milestone : Kind.Generic,
+                Kind = traguardo ? Kind.Milestone : Kind.Generic,
                 Key = "skill:" + id,
-                Title = scuola ? name + " · traguardo!" : name,
-                Sub = scuola ? "Hai raggiunto il livello " + level : "abilità migliorata",
+                Title = traguardo ? name + " · traguardo!" : name,
+                Sub = traguardo ? "Hai raggiunto il livello " + level : "abilità migliorata",
                 Right = level.ToString(CultureInfo.InvariantCulture),
                 Progress = progress, Icon = icon,
-                Theme = scuola ? "gold" : "base",
-                Life = scuola ? Plugin.CfgDurata.Value + 2.5f : Plugin.CfgDurata.Value,
+                Theme = traguardo ? "gold" : "base",
+                Life = traguardo ? Plugin.CfgDurata.Value + 2.5f : Plugin.CfgDurata.Value,
             });
             // Se era ancora in attesa, la versione nuova prende il suo posto.
             for (int i = Cards.Count - 2; i >= 0; i--)

@@ -42,12 +42,12 @@ namespace GarsaVik.Interfaccia
                 {
                     UnityEngine.Object[] all = UnityEngine.Object.FindObjectsOfType(t);
                     Component pick = null;
-                    List<string> name = new List<string>();
+                    List<string> names = new List<string>();
                     foreach (UnityEngine.Object o in all)
                     {
                         Component c = o as Component;
                         if (c == null) continue;
-                        name.Add(c.gameObject.name);
+                        names.Add(c.gameObject.name);
                         if (pick == null && c.gameObject.name.Equals("HotKeyBar", StringComparison.OrdinalIgnoreCase)) pick = c;
                     }
                     // With no bar named HotKeyBar, a single bar of the right type is still
@@ -57,7 +57,7 @@ namespace GarsaVik.Interfaccia
                     if (!_logged && all.Length > 0)
                     {
                         _logged = true;
-                        Plugin.Info("barre rapide trovate: " + string.Join(", ", name.ToArray()) +
+                        Plugin.Info("barre rapide trovate: " + string.Join(", ", names.ToArray()) +
                             (pick != null ? " → uso " + pick.gameObject.name : " → nessuna sicura, resta quella del gioco"));
                     }
                     if (pick != null) { _vanilla = pick.transform; _bar = pick; }

@@ -151,8 +151,8 @@ namespace GarsaVik.Interfaccia
             // Una frecciolina accanto ai metri dice se l'amico sta più in alto o più in basso.
             if (m.Friend && Mathf.Abs(m.Dy) > 12f)
             {
-                float half = Ui.Measure(dist, 10f);
-                GUI.DrawTexture(new Rect(px + half / 2f + 3f, r.yMax + 4f, 7f, 6f),
+                float dw = Ui.Measure(dist, 10f);
+                GUI.DrawTexture(new Rect(px + dw / 2f + 3f, r.yMax + 4f, 7f, 6f),
                     Tex.Triangle(m.Dy > 0f ? 0 : 1, dc));
             }
             if (center && !string.IsNullOrEmpty(m.Name))
@@ -166,23 +166,23 @@ namespace GarsaVik.Interfaccia
             // Sorts the list in place, nearest first, so the three kept on each side are the
             // closest.
             list.Sort((a, b) => a.Dist.CompareTo(b.Dist));
-            const float CW = 12f;
+            const float LabelSize = 12f;
             float cx = x;
             for (int i = 0; i < list.Count && i < 3; i++)
             {
                 Mark m = list[i];
                 Color c = Ui.C(169, 211, 162, 1f);
-                float h = Ui.Measure(m.Label, CW);
+                float lw = Ui.Measure(m.Label, LabelSize);
                 // side <0 la fila sta alla sinistra della bussola e cresce verso sinistra; a destra
                 // cresce verso destra.
-                float lx = side < 0f ? cx - h - 10f : cx;
-                GUI.DrawTexture(new Rect(side < 0f ? lx : lx + h + 3f, lineY - 3f, 6f, 8f),
+                float lx = side < 0f ? cx - lw - 10f : cx;
+                GUI.DrawTexture(new Rect(side < 0f ? lx : lx + lw + 3f, lineY - 3f, 6f, 8f),
                     Tex.Triangle(side < 0 ? 2 : 3, c));
-                Ui.Text(new Rect(side < 0f ? lx + 8f : lx, lineY - 9f, h + 2f, 18f),
-                    m.Label, CW, c, TextAnchor.MiddleLeft, true);
+                Ui.Text(new Rect(side < 0f ? lx + 8f : lx, lineY - 9f, lw + 2f, 18f),
+                    m.Label, LabelSize, c, TextAnchor.MiddleLeft, true);
                 // The next label goes outward from this one, either past its arrow on the left or
                 // past its arrow and text on the right.
-                cx = side < 0 ? lx - 8f : lx + h + 18f;
+                cx = side < 0 ? lx - 8f : lx + lw + 18f;
             }
         }
 

@@ -213,71 +213,70 @@ namespace GarsaVik.Interfaccia
             float camYaw = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
             const float CX = 18f;
             // Each row is 44 units tall (30 + 14) and the block is centred vertically: with 3 rows
-            // and H = 600, padY starts at 300 - 66 = 234.
-            float padY = H / 2f - _show.Count * (30f + 14f) / 2f;
+            // and H = 600, rowY starts at 300 - 66 = 234.
+            float rowY = H / 2f - _show.Count * (30f + 14f) / 2f;
             foreach (Friend fr in _show)
             {
                 Color tint = Amici.ColorOf(fr.Name);
                 bool low = !fr.Dead && fr.Hp >= 0f && fr.Hp < 0.30f;
-                bool near = false;
+                bool far = false;
                 string dist = null;
                 float bearing = 0f;
                 if (fr.HasPos)
                 {
                     Vector3 dv = new Vector3(fr.Pos.x - mp.x, 0f, fr.Pos.z - mp.z);
                     float d = dv.magnitude;
-                    // Despite the name, this flags players farther than 150 m, who are drawn at
-                    // 60% opacity.
-                    near = d > 150f;
+                    // Players farther than 150 m are drawn at 60% opacity.
+                    far = d > 150f;
                     // 999 m shows as "999 m", 1500 m shows as "1.5 km".
                     dist = d >= 1000f ? (d / 1000f).ToString("0.0") + " km" : Mathf.RoundToInt(d) + " m";
                     bearing = Mathf.Atan2(dv.x, dv.z) * Mathf.Rad2Deg - camYaw;
                 }
-                Color prev2 = GUI.color;
-                if (near) GUI.color = new Color(1f, 1f, 1f, 0.60f);
-                Rect cr = new Rect(CX, padY + 4f, 9f, 9f);
+                Color prev = GUI.color;
+                if (far) GUI.color = new Color(1f, 1f, 1f, 0.60f);
+                Rect cr = new Rect(CX, rowY + 4f, 9f, 9f);
                 GUI.DrawTexture(Ui.Grow(cr, 1.5f), Tex.Circle(Ui.C(8, 6, 4), Color.clear));
                 GUI.DrawTexture(cr, Tex.Circle(tint, Color.clear));
                 Color nameTint = (fr.Dead || low) ? Ui.C(255, 154, 134) : Ui.C(239, 227, 200);
-                Ui.Text(new Rect(CX + 15f, padY - 2f, 110f, 20f), fr.Name, 13.5f, nameTint, TextAnchor.MiddleLeft);
+                Ui.Text(new Rect(CX + 15f, rowY - 2f, 110f, 20f), fr.Name, 13.5f, nameTint, TextAnchor.MiddleLeft);
                 if (dist != null)
                 {
-                    Rect ar = new Rect(CX + 176f - 9f, padY + 4f, 9f, 9f);
+                    Rect ar = new Rect(CX + 176f - 9f, rowY + 4f, 9f, 9f);
                     Matrix4x4 old = GUI.matrix;
                     // The pivot is scaled by Ui._scale to match the scaled GUI matrix; the
                     // previous matrix is restored right after so only the arrow rotates.
                     GUIUtility.RotateAroundPivot(bearing, ar.center * Ui._scale);
                     GUI.DrawTexture(ar, Tex.Triangle(0, Ui.C(216, 192, 138)));
                     GUI.matrix = old;
-                    Ui.Text(new Rect(CX + 176f - 80f, padY - 2f, 66f, 20f), dist, 11f, Ui.C(200, 186, 150), TextAnchor.MiddleRight);
+                    Ui.Text(new Rect(CX + 176f - 80f, rowY - 2f, 66f, 20f), dist, 11f, Ui.C(200, 186, 150), TextAnchor.MiddleRight);
                 }
                 if (fr.Dead)
                 {
-                    Ui.Text(new Rect(CX, padY + 17f, 176f, 18f), "A  T E R R A", 11.5f, Ui.C(255, 138, 114), TextAnchor.MiddleLeft);
+                    Ui.Text(new Rect(CX, rowY + 17f, 176f, 18f), "A  T E R R A", 11.5f, Ui.C(255, 138, 114), TextAnchor.MiddleLeft);
                 }
                 else
                 {
                     if (fr.Hp >= 0f)
                     {
-                        Rect br = new Rect(CX, padY + 19f, 176f, 11f);
+                        Rect br = new Rect(CX, rowY + 19f, 176f, 11f);
                         if (low)
                         {
                             // Low health pulses the bar alpha between 0.30 and 1.0 at about one
                             // cycle a second (6 rad/s).
                             float p = 0.65f + 0.35f * Mathf.Sin(now * 6f);
-                            GUI.color = new Color(1f, 1f, 1f, (near ? 0.60f : 1f) * p);
+                            GUI.color = new Color(1f, 1f, 1f, (far ? 0.60f : 1f) * p);
                         }
                         Ui.BladeBar(br, fr.Hp, -1f, Ui.C(196, 90, 74), Ui.C(122, 36, 24), null);
                         // Restores the dimmed or original colour so the pulse does not carry over
                         // to the stamina bar.
-                        GUI.color = near ? new Color(1f, 1f, 1f, 0.60f) : prev2;
+                        GUI.color = far ? new Color(1f, 1f, 1f, 0.60f) : prev;
                     }
                     // St is -1 for players without the mod, so their stamina bar is hidden.
                     if (fr.St >= 0f)
-                        Ui.BladeBar(new Rect(CX, padY + 31f, 176f, 8f), fr.St, -1f, Ui.C(226, 200, 121), Ui.C(155, 130, 64), null);
+                        Ui.BladeBar(new Rect(CX, rowY + 31f, 176f, 8f), fr.St, -1f, Ui.C(226, 200, 121), Ui.C(155, 130, 64), null);
                 }
-                GUI.color = prev2;
-                padY += 44f;
+                GUI.color = prev;
+                rowY += 44f;
             }
         }
     }

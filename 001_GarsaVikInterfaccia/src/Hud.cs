@@ -104,16 +104,16 @@ internal static class Ui
       // restano: uno strumento rotto non spegne gli altri)
       if (Plugin.CfgBussola.Value && player != null)
       {
-        float jb = top;
+        float bottom = top;
         // Returns the compass bottom. The compass sits 6 above the notice height, but never above
         // 8.
-        try { jb = Bussola.Draw(player, W, Mathf.Max(8f, Plugin.CfgAltezzaAvvisi.Value - 6f)); }
+        try { bottom = Bussola.Draw(player, W, Mathf.Max(8f, Plugin.CfgAltezzaAvvisi.Value - 6f)); }
         catch (Exception e) { Plugin.Warn("bussola", e); }
         if (Plugin.CfgGiorno.Value)
-          Safe("giorno", () => jb = Giorno.Draw(W, jb));
+          Safe("giorno", () => bottom = Giorno.Draw(W, bottom));
         // Notices start at least 8 below the compass or day, and never above the configured
         // height.
-        top = Mathf.Max(top, jb + 8f);
+        top = Mathf.Max(top, bottom + 8f);
       }
       else if (Plugin.CfgGiorno.Value && player != null)
         Safe("giorno", () => { top = Mathf.Max(top, Giorno.Draw(W, 10f) + 6f); });
@@ -248,11 +248,11 @@ internal static class Ui
 
     y = DrawChips(W, y);
 
-    int make = Avvisi.Queued();
-    if (make > 0)
+    int queued = Avvisi.Queued();
+    if (queued > 0)
     {
       GUI.color = new Color(1, 1, 1, 0.85f);
-      Text(new Rect(0, y, W, 16f), "+" + make + " in coda", 11.5f, Dim, TextAnchor.UpperCenter, false);
+      Text(new Rect(0, y, W, 16f), "+" + queued + " in coda", 11.5f, Dim, TextAnchor.UpperCenter, false);
     }
   }
 
@@ -494,7 +494,7 @@ internal static class Ui
         ty += 12f;
       }
       if (b.Total > 0f)
-        Text(new Rect(x0 - 6f, ty + 1f, 76f, 14f), Time2(b.Left), 10.5f, GoldHi, TextAnchor.UpperCenter, true);
+        Text(new Rect(x0 - 6f, ty + 1f, 76f, 14f), ShortTime(b.Left), 10.5f, GoldHi, TextAnchor.UpperCenter, true);
 
       x0 -= 68f;
     }
@@ -517,7 +517,7 @@ internal static class Ui
     if (sp < 0) { _one[0] = s; return _one; }
     return new[] { s.Substring(0, sp), s.Substring(sp + 1) };
   }
-  private static string Time2(float s)
+  private static string ShortTime(float s)
   {
     // Minutes round up, so 61 s shows "2m" and 60 s shows "1m". Seconds also round up, and
     // negatives show "0s".
@@ -557,8 +557,8 @@ internal static class Ui
       _ghostHold[key] = _now;
       return value;
     }
-    if (!_ghostHold.TryGetValue(key, out float sat)) sat = _now;
-    if (_now - sat > 0.5f)
+    if (!_ghostHold.TryGetValue(key, out float held)) held = _now;
+    if (_now - held > 0.5f)
       shown = Mathf.MoveTowards(shown, value, _dt * 0.6f);
     _ghost[key] = shown;
     return shown;
@@ -630,9 +630,9 @@ internal static class Ui
     list.RemoveAll(z => z == null);
     // Total height is the 66-unit food row plus 16 per bar plus 6 between bars. Example: with five
     // bars, 66 + 80 + 24 = 170. The bar step of 22 is 16 + 6.
-    float sapi = 66f + list.Count * 16f + (list.Count - 1) * 6f;
+    float height = 66f + list.Count * 16f + (list.Count - 1) * 6f;
     float cx = (W - wBar) / 2f;
-    float rowY = H - Mathf.Max(0f, Plugin.CfgMargineBarre.Value) - sapi;
+    float rowY = H - Mathf.Max(0f, Plugin.CfgMargineBarre.Value) - height;
     float cibiW = FoodsRowWidth(foods, gp, 1f);
     FoodsRow(cx + (wBar - cibiW) / 2f, rowY, foods, gp, cd, 1f);
     rowY += 66f;

@@ -409,7 +409,7 @@ internal static class Inventario
 
         Rect pr = default(Rect);
         Rect er = default(Rect);
-        bool player_ = Live(_playerBkg) && Scr.Rect(_playerBkg, out pr);
+        bool playerPanel = Live(_playerBkg) && Scr.Rect(_playerBkg, out pr);
         Rect cr;
         bool extra = Live(_extraBkg) && Scr.Rect(_extraBkg, out er);
         if (Live(_containerBkg) && Scr.Rect(_containerBkg, out cr))
@@ -418,7 +418,7 @@ internal static class Inventario
             ContainerWeight(cr);
         }
         if (extra) Frame(er, "EQUIPAGGIAMENTO");
-        if (!player_) return;
+        if (!playerPanel) return;
         Frame(pr, "INVENTARIO");
         HotbarLine();
         if (extra)

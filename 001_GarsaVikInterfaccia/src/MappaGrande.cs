@@ -119,10 +119,10 @@ namespace GarsaVik.Interfaccia
             string worldTxt = string.IsNullOrEmpty(world) ? "" : Spaced(world.ToUpperInvariant());
             string rest = (day > 0 ? " · Giorno " + day : "") + (biome != null ? " · " + biome : "");
             float w1 = Ui.Measure(worldTxt, 15), w2 = Ui.Measure(rest, 12);
-            float W = w1 + w2 + 50;
+            float width = w1 + w2 + 50;
             // The box starts 15 px above the map's top edge and is 28 px tall, so it straddles the
             // frame line.
-            Rect box = new Rect(r.center.x - W / 2, r.yMin - 15, W, 28);
+            Rect box = new Rect(r.center.x - width / 2, r.yMin - 15, width, 28);
             Ui.Box(box, Tex.Blade(28, Ui.C(26, 21, 15, 0.98f), Ui.C(110, 96, 74), 1.5f));
             Ui.Text(new Rect(box.x + 25, box.y, w1 + 4, box.height), worldTxt, 15, Ui.C(226, 196, 124), TextAnchor.MiddleLeft, false);
             Ui.Text(new Rect(box.x + 25 + w1, box.y + 1, w2 + 6, box.height), rest, 12, Ui.C(200, 185, 154), TextAnchor.MiddleLeft, false);

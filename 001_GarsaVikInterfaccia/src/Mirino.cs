@@ -140,10 +140,10 @@ namespace GarsaVik.Interfaccia
                 if (s == null) continue;
                 string t = Game.Get(s, "m_ammoType") as string;
                 if (t != ammoKind) continue;
-                object it2 = Game.Get(s, "m_itemType");
+                object itemType = Game.Get(s, "m_itemType");
                 // The same ammo type alone is not enough; the item type name must also contain
                 // "Ammo".
-                if (it2 == null || it2.ToString().IndexOf("Ammo", StringComparison.Ordinal) < 0) continue; // solo munizioni vere
+                if (itemType == null || itemType.ToString().IndexOf("Ammo", StringComparison.Ordinal) < 0) continue; // solo munizioni vere
                 string nome = Game.Get(s, "m_name") as string;
                 if (chosen == null) chosen = nome;
                 // A stack that can't be read counts as 1.

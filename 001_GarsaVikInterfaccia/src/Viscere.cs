@@ -204,8 +204,8 @@ namespace GarsaVik.Interfaccia
                 UnityEngine.Object ch = Game.Get(v, "m_character") as UnityEngine.Object;
                 GameObject go = Game.Get(v, "m_gui") as GameObject;
                 if (ch == null || go == null || Game.CallB(ch, "IsBoss")) continue;
-                bool isP = Game.CallB(ch, "IsPlayer");
-                Scr.Hide(go.transform, isP ? amici : nemici);
+                bool isPlayer = Game.CallB(ch, "IsPlayer");
+                Scr.Hide(go.transform, isPlayer ? amici : nemici);
             }
         }
 
@@ -227,10 +227,10 @@ namespace GarsaVik.Interfaccia
                 // stay visible.
                 if (!Scr.Point(go.transform, out var sp) || sp.x < -50 || sp.y < -50) continue;
 
-                bool isP = Game.CallB(ch, "IsPlayer");
+                bool isPlayer = Game.CallB(ch, "IsPlayer");
                 float pct = Mathf.Clamp01(Game.CallF(ch, "GetHealthPercentage", 1f));
 
-                if (isP)
+                if (isPlayer)
                 {
                     if (!Plugin.CfgAmici.Value) continue;
                     string nm = Game.Call(ch, "GetPlayerName") as string ?? "";
@@ -259,18 +259,18 @@ namespace GarsaVik.Interfaccia
                 // apart (five stars: 5*9+4*3 = 57 px wide); above that one diamond and a count.
                 if (lvl > 1)
                 {
-                    int b = lvl - 1;
+                    int stars = lvl - 1;
                     Color dia = Ui.C(216, 192, 138);
-                    if (b <= 5)
+                    if (stars <= 5)
                     {
-                        float width = b * 9f + (b - 1) * 3f;
+                        float width = stars * 9f + (stars - 1) * 3f;
                         float x = sp.x - width / 2f;
-                        for (int i = 0; i < b; i++) GUI.DrawTexture(new Rect(x + i * 12f, ny - 8f - 3f, 9f, 9f), Tex.Diamond(dia));
+                        for (int i = 0; i < stars; i++) GUI.DrawTexture(new Rect(x + i * 12f, ny - 8f - 3f, 9f, 9f), Tex.Diamond(dia));
                     }
                     else
                     {
                         GUI.DrawTexture(new Rect(sp.x - 16f, ny - 8f - 3f, 9f, 9f), Tex.Diamond(dia));
-                        Ui.Text(new Rect(sp.x - 5f, ny - 14f, 40f, 14f), "×" + b, 11f, dia, TextAnchor.MiddleLeft, true);
+                        Ui.Text(new Rect(sp.x - 5f, ny - 14f, 40f, 14f), "×" + stars, 11f, dia, TextAnchor.MiddleLeft, true);
                     }
                 }
 
