@@ -134,7 +134,7 @@ namespace GarsaVik.Interfaccia
                 object item = null;
                 try { item = Game.Call(inv, "GetItemAt", i, 0); }
                 catch { }
-                bool equipped = item != null && Game.Get(item, "m_equipped", false) is bool && (bool)Game.Get(item, "m_equipped", false);
+                bool equipped = item != null && Game.Get(item, "m_equipped", false) is bool eq && eq;
                 GUI.color = Color.white;
                 Ui.Box(r, Tex.Rounded(4, Ui.C(42, 34, 25, 0.92f), equipped ? Ui.C(226, 196, 124) : Ui.C(107, 90, 64), equipped ? 2f : 1.5f));
                 if (equipped)
@@ -147,8 +147,7 @@ namespace GarsaVik.Interfaccia
                 Ui.Text(new Rect(r.x + 4, r.y + 1, 20, 14), (i + 1).ToString(), 11, Ui.C(232, 220, 192), TextAnchor.UpperLeft, true);
                 if (item != null)
                 {
-                    Color rar = Color.clear;
-                    if (Rarity(i, item, out rar))
+                    if (Rarity(i, item, out Color rar))
                     {
                         GUI.DrawTexture(Ui.Shrink(r, 2), Tex.Vignette(new Color(rar.r, rar.g, rar.b, 0.95f)));
                         // Three rings grow outward, each fainter than the last: alpha 0.22/g with
@@ -176,7 +175,7 @@ namespace GarsaVik.Interfaccia
                         float right = r.xMax - 4f;
                         Ui.Text(new Rect(r.x, r.y + 1, right - r.x, 14), q.ToString(), 11.5f, Ui.C(255, 174, 52), TextAnchor.UpperRight, true);
                     }
-                    if (Game.Get(shared, "m_useDurability", false) is bool && (bool)Game.Get(shared, "m_useDurability", false))
+                    if (Game.Get(shared, "m_useDurability", false) is bool useDurability && useDurability)
                     {
                         float dur = Game.Num(Game.Get(item, "m_durability", false), 0f), max = Game.CallF(item, "GetMaxDurability", 0f);
                         if (max > 0)

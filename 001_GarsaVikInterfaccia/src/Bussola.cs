@@ -272,13 +272,11 @@ namespace GarsaVik.Interfaccia
                 object pub = Game.Get(e, "m_publicPosition");
                 // Anything that is not a boolean true, including a missing field, counts as
                 // hidden.
-                if (!(pub is bool) || !(bool)pub) continue;
+                if (!(pub is bool shown && shown)) continue;
 
                 string name = Game.Get(e, "m_name") as string;
                 if (string.IsNullOrEmpty(name) || name == mine) continue;
-                object raw = Game.Get(e, "m_position");
-                if (!(raw is Vector3)) continue;
-                Vector3 pos = (Vector3)raw;
+                if (!(Game.Get(e, "m_position") is Vector3 pos)) continue;
                 if (pos == Vector3.zero) continue;    // posizione non nota
 
                 _marks.Add(new Mark
@@ -308,16 +306,13 @@ namespace GarsaVik.Interfaccia
                 string t = type != null ? type.ToString() : "";
                 if (Skip.Contains(t)) continue;
 
-                object raw = Game.Get(p, "m_pos");
-                if (!(raw is Vector3)) continue;
-                Vector3 pos = (Vector3)raw;
+                if (!(Game.Get(p, "m_pos") is Vector3 pos)) continue;
                 float d = Flat(me, pos);
                 // Pins within 4 m are skipped, since their bearing from this close would swing
                 // about.
                 if (d < 4f) continue;
 
-                object ck = Game.Get(p, "m_checked");
-                bool done = ck is bool && (bool)ck;
+                bool done = Game.Get(p, "m_checked") is bool ck && ck;
                 string name = Game.Localize(Game.Get(p, "m_name") as string ?? "");
 
                 // Il colore del cerchio segue il tipo di segnaposto.

@@ -60,7 +60,7 @@ namespace GarsaVik.Interfaccia
             if (st == Style.Me && Plugin.CfgBagliore.Value) _flash = now;
 
             // Si somma ai colpi appena dati alla stessa cosa
-            if ((st == Style.Normal || st == Style.Weak || st == Style.Me))
+            if (st == Style.Normal || st == Style.Weak || st == Style.Me)
                 foreach (var n in Nums)
                     if ((n.Style == st || (n.Style == Style.Normal && st == Style.Weak)) &&
                         now - n.LastHit < ComboWindow && (n.Pos - pos).sqrMagnitude < 2.5f * 2.5f)

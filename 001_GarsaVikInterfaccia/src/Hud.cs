@@ -344,7 +344,7 @@ internal static class Ui
     Text(chip, tag, 13f, GoldHi, TextAnchor.MiddleCenter, true);
 
     float y2 = chip.yMax + 3f;
-    string t = c.Kind == Kind.Milestone ? c.Title.ToUpperInvariant() : c.Title.ToUpperInvariant();
+    string t = c.Title.ToUpperInvariant();
     Text(new Rect(0, y2, W, 18f), Spaced(t, 1), 12.5f, GoldHi, TextAnchor.UpperCenter, true);
     if (!string.IsNullOrEmpty(c.Sub))
       Text(new Rect(0, y2 + 17f, W, 15f), c.Sub, 11f, Dim, TextAnchor.UpperCenter, false);

@@ -581,7 +581,7 @@ internal static class Inventario
         // A fallback of -1 marks a value that could not be read, and that part is skipped. The
         // weight bar also requires max > 0, which rules out dividing by zero.
         float armor = Game.CallF(player, "GetBodyArmor", -1f);
-        object inv = Game.Call(player, "GetInventory", Array.Empty<object>());
+        object inv = Game.Call(player, "GetInventory");
         float weight = inv != null ? Game.CallF(inv, "GetTotalWeight", -1f) : -1f;
         float max = Game.CallF(player, "GetMaxCarryWeight", -1f);
         float x = panel.x + 8f;
@@ -616,7 +616,7 @@ internal static class Inventario
     private static void Stats(object player, Rect panel)
     {
         float armor = Game.CallF(player, "GetBodyArmor", -1f);
-        object inv = Game.Call(player, "GetInventory", Array.Empty<object>());
+        object inv = Game.Call(player, "GetInventory");
         float weight = inv != null ? Game.CallF(inv, "GetTotalWeight", -1f) : -1f;
         float max = Game.CallF(player, "GetMaxCarryWeight", -1f);
         float x = panel.xMax + 22f;

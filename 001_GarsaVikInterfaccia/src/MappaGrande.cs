@@ -184,13 +184,13 @@ namespace GarsaVik.Interfaccia
                         object pub = Game.Get(pl, "m_publicPosition"), pos = Game.Get(pl, "m_position");
                         // A missing or non-bool publicPosition counts as hidden, and a missing
                         // position becomes zero.
-                        _friends.Add(new Friend { Name = n, Public = pub is bool && (bool)pub,
-                            Pos = pos is Vector3 ? (Vector3)pos : Vector3.zero });
+                        _friends.Add(new Friend { Name = n, Public = pub is bool shown && shown,
+                            Pos = pos is Vector3 v ? v : Vector3.zero });
                     }
                 }
             }
 
-            Vector3 here = player is Component ? ((Component)player).transform.position : Vector3.zero;
+            Vector3 here = player is Component pc ? pc.transform.position : Vector3.zero;
             foreach (Friend f in _friends)
             {
                 // A zero position is treated the same as a hidden one, so it gets no marker.
@@ -283,12 +283,11 @@ namespace GarsaVik.Interfaccia
             if (!r.Contains(p)) return;
             // ScreenToWorldPoint is given the raw pixel position, not the scaled GUI point.
             object wp = Game.Call(mm, "ScreenToWorldPoint", new Vector3(m.x, m.y, 0));
-            if (!(wp is Vector3)) return;
-            Vector3 wpos = (Vector3)wp;
+            if (!(wp is Vector3 wpos)) return;
             object explored = Game.Call(mm, "IsExplored", wpos);
             // Unexplored points get no box at all, so the tooltip never shows biome or distance
             // for hidden terrain.
-            if (!(explored is bool) || !((bool)explored)) return;
+            if (!(explored is bool e && e)) return;
 
             if (_tWorldGen == null) _tWorldGen = AccessTools.TypeByName("WorldGenerator");
             object wg = null;
@@ -318,7 +317,7 @@ namespace GarsaVik.Interfaccia
                 }
             }
 
-            string dist = Dist(Flat(player is Component ? ((Component)player).transform.position : Vector3.zero, wpos)) + " da te";
+            string dist = Dist(Flat(player is Component pc ? pc.transform.position : Vector3.zero, wpos)) + " da te";
             // The width fits the wider of the two lines, with 15 px added for the biome dot and 22
             // px of padding.
             float w = Mathf.Max(biome != null ? Ui.Measure(biome, 13) + 15 : 0, Ui.Measure(dist, 11.5f)) + 22;
