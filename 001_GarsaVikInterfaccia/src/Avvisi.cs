@@ -249,7 +249,7 @@ namespace GarsaVik.Interfaccia
 
                 // After Life runs out, the card gets a 0.45 s fade-out before it is removed.
                 if (c.Gone < 0f && now - c.Born > c.Life) c.Gone = now;
-                if (c.Gone >= 0f && now - c.Gone > 0.45f) { Cards.RemoveAt(i); i--; continue; }
+                if (c.Gone >= 0f && now - c.Gone > Ui.FadeOut) { Cards.RemoveAt(i); i--; continue; }
                 attivi++;
             }
             foreach (Card c in Cards)
@@ -260,10 +260,10 @@ namespace GarsaVik.Interfaccia
                 c.Born = now; attivi++;
             }
             for (int i = 0; i < Chips.Count; i++)
-                if (now - Chips[i].Last > Plugin.CfgDurata.Value + 0.45f) { Chips.RemoveAt(i); i--; }
+                if (now - Chips[i].Last > Plugin.CfgDurata.Value + Ui.FadeOut) { Chips.RemoveAt(i); i--; }
 
             for (int i = 0; i < States.Count; i++)
-                if (States[i].Gone >= 0f && now - States[i].Gone > 0.45f) { States.RemoveAt(i); i--; }
+                if (States[i].Gone >= 0f && now - States[i].Gone > Ui.FadeOut) { States.RemoveAt(i); i--; }
         }
 
         internal static int Queued()

@@ -211,14 +211,13 @@ namespace GarsaVik.Interfaccia
             // When looking straight down, the horizontal forward vector vanishes; the camera's up
             // vector then gives the heading.
             if (f.x * f.x + f.z * f.z < 0.0001f) f = cam.up;   // guardi dall'alto: resta la direzione
-            // The 57.29578 factor converts radians to degrees. Atan2(x, z) makes +Z equal 0°
-            // (north) and +X equal 90° (east), matching the ticks.
-            yaw = Mathf.Atan2(f.x, f.z) * 57.29578f;
+            // Atan2(x, z) makes +Z equal 0° (north) and +X equal 90° (east), matching the ticks.
+            yaw = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
             return true;
         }
 
         private static float Bearing(Vector3 from, Vector3 to)
-            => Mathf.Atan2(to.x - from.x, to.z - from.z) * 57.29578f;
+            => Mathf.Atan2(to.x - from.x, to.z - from.z) * Mathf.Rad2Deg;
 
         private static float Flat(Vector3 a, Vector3 b)
         {

@@ -37,7 +37,7 @@ namespace GarsaVik.Interfaccia
             Camera cam = Camera.main;
             // Numbers farther than 40 units from the camera are dropped, but true is still
             // returned because the feature is on and the hit counts as handled.
-            if (cam != null && (pos - cam.transform.position).sqrMagnitude > 40f * 40f) return true;
+            if (cam != null && (pos - cam.transform.position).sqrMagnitude > MaxDistance * MaxDistance) return true;
 
             // Lo stile viene dal tipo di colpo
             Style st = Style.Normal;
@@ -154,7 +154,7 @@ namespace GarsaVik.Interfaccia
                 if (!ToScreen(cam, sp.Pos, out c)) continue;
                 // Sparks are offset from the projected point of the hit, so they follow it on
                 // screen; the u² term pulls them downward like gravity.
-                c += sp.Vel * u + new Vector2(0f, MaxDistance * u * u);
+                c += sp.Vel * u + new Vector2(0f, 40f * u * u);
                 GUI.color = new Color(1f, 1f, 1f, 1f - u);
                 if (sp.Plus) Ui.Text(new Rect(c.x - 10, c.y - 10, 20, 20), "+", 14f, sp.Color, TextAnchor.MiddleCenter, true);
                 else GUI.DrawTexture(new Rect(c.x - 3, c.y - 3, 6, 6), Tex.Circle(sp.Color, Color.clear));
@@ -179,7 +179,7 @@ namespace GarsaVik.Interfaccia
                 Color col;
                 switch (num.Style)
                 {
-                    case Style.Weak: col = new Color(1f, 0.7f, 0.28f); dist = MaxDistance; shake = 3f; break;
+                    case Style.Weak: col = new Color(1f, 0.7f, 0.28f); dist = 40f; shake = 3f; break;
                     case Style.Resist: col = new Color(0.73f, 0.71f, 0.66f); dist = 22f; break;
                     case Style.Blocked: col = new Color(0.56f, 0.82f, 1f); dist = 24f; break;
                     case Style.Immune: case Style.TooHard: col = new Color(0.8f, 0.8f, 0.85f); dist = 22f; break;
