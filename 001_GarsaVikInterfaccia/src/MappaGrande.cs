@@ -58,11 +58,6 @@ namespace GarsaVik.Interfaccia
 
         private static Type _tZNet;
         private static Type _tWorldGen;
-        private static Type _tGraphic;
-        /// <summary>
-        /// _cleared is declared here.
-        /// </summary>
-        private static readonly HashSet<int> _cleared = new HashSet<int>();
         private static readonly List<Friend> _friends = new List<Friend>();
         /// <summary>
         /// Unscaled time of the next friend-list refresh. It starts at 0, so the first draw fills

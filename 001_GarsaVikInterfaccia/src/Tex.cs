@@ -252,8 +252,8 @@ namespace GarsaVik.Interfaccia
                     float d = float.MaxValue;
                     for (int i = 0; i < 3; i++) d = Mathf.Min(d, SegDist(p, pts[i], pts[(i + 1) % 3]));
                     // Everything within about 4 px of an edge gets a dark halo, and within about
-                    // 1.8 px the line colour shows. Line 225 keeps the halo unblended where the
-                    // line colour has no coverage.
+                    // 1.8 px the line colour shows. The line after the Lerp keeps the halo
+                    // unblended where the line colour has no coverage.
                     float alpha = Mathf.Clamp01(4f - d + 0.5f);
                     float outer = Mathf.Clamp01(1.8f - d + 0.5f);
                     Color col = Color.Lerp(new Color(0, 0, 0, 0.8f * alpha), c, outer);
