@@ -27,7 +27,7 @@ namespace GarsaVik.Foto
         private float _lastWrite = -10f;
 
         // Player.m_localPlayer e ZNet li leggiamo per nome, così il plugin resta
-        // compilabile anche senza assemblies_valheim accanto.
+        // compilabile anche senza assembly_valheim accanto.
         private FieldInfo _localPlayer;
         private PropertyInfo _znetInstance;
         private MethodInfo _worldName;
